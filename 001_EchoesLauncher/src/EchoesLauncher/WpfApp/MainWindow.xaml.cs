@@ -397,12 +397,17 @@ namespace EchoesLauncher.WpfApp
 
         private string BuildServerStatus(RealmInfo server)
         {
-            return string.Empty;
+            if (!server.IsOnline)
+                return "Offline";
+            if (server.IsFull)
+                return $"Full ({server.QueueLength} in queue)";
+            return $"{server.NumPlayers} / {server.MaxPlayers} players";
         }
 
         private void LogOutButton_Click(object sender, RoutedEventArgs e)
         {
-            
+            StopCheckingServerStatus();
+            EnterLoginState();
         }
 
         private void SetDisplaySelectServerState()
@@ -464,7 +469,7 @@ namespace EchoesLauncher.WpfApp
             await Task.Delay(1000);
         }
 
-        private void DisplayLoginQueue(int totalPlayers, int currentPosition)
+        private void DisplayLoginQueue(int currentPosition, int totalPlayers)
         {
             var realmName = ((ServerItem)RealmsListView.SelectedItem).Name;
             DisplayStatus($"Realm {realmName} is full. You are in queue to log in, at position {currentPosition + 1} out of {totalPlayers} players");
