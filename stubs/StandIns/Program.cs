@@ -25,12 +25,10 @@ namespace EchoesLauncher.StandIns
         private static readonly RSA ServerRsa = RSA.Create(2048);
         private static readonly List<RealmInfo> Realms = new List<RealmInfo>();
         private static string _folder;
-        private static Realmlist _realmlist;
 
         public static void Main(string[] args)
         {
             _folder = args[0];
-            _realmlist = ReadRealmlist();
             foreach (var fields in ReadRecords("realms.txt"))
             {
                 Realms.Add(new RealmInfo
@@ -43,17 +41,17 @@ namespace EchoesLauncher.StandIns
                 });
             }
 
-            var authPort = int.Parse(_realmlist.AuthServer.Substring(_realmlist.AuthServer.IndexOf(':') + 1));
-            var web = Listen(int.Parse(args[1]), ServeRealmlist);
-            Listen(authPort, ServeAuth).Join();
-            web.Join();
+            var authServer = ReadRealmlist().AuthServer;
+            Listen(int.Parse(args[1]), ServeRealmlist);
+            Listen(int.Parse(authServer.Substring(authServer.IndexOf(':') + 1)), ServeAuth);
         }
 
-        private static Thread Listen(int port, Action<NetworkStream> serve)
+        // Serves each connection on its own task, from a foreground thread that keeps the program running.
+        private static void Listen(int port, Action<NetworkStream> serve)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            var thread = new Thread(() =>
+            new Thread(() =>
             {
                 while (true)
                 {
@@ -65,9 +63,7 @@ namespace EchoesLauncher.StandIns
                             serve(stream);
                     });
                 }
-            });
-            thread.Start();
-            return thread;
+            }).Start();
         }
 
         private static Realmlist ReadRealmlist()
