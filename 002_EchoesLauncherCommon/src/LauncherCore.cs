@@ -56,7 +56,7 @@ namespace EchoesLauncher.Common
         {
             try
             {
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 var response = await httpClient.GetAsync(RealmlistUrl);
                 if (!response.IsSuccessStatusCode)
                 {
@@ -142,7 +142,7 @@ namespace EchoesLauncher.Common
                 {
                     (var path, var task) = file;
 
-                    if (task.Result)
+                    if (task.Result && CalculateHash(Path.Combine(TempPath, path)) == manifest[path])
                     {
                         var localPath = Path.Combine(TempPath, path);
                         var destPath = ToClientPath(path);
@@ -163,6 +163,7 @@ namespace EchoesLauncher.Common
 
                         try
                         {
+                            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destPath)));
                             File.Move(localPath, destPath);
                         }
                         catch (Exception e)
@@ -208,10 +209,10 @@ namespace EchoesLauncher.Common
                 await SendServerCommand(stream, "auth", Version.ToString().Split('.'));
 
                 var modulus = new byte[256];
-                await stream.ReadAsync(modulus, 0, modulus.Length);
+                await stream.ReadExactlyAsync(modulus, 0, modulus.Length);
 
                 var exponent = new byte[3];
-                await stream.ReadAsync(exponent, 0, exponent.Length);
+                await stream.ReadExactlyAsync(exponent, 0, exponent.Length);
 
                 ServerRsa = RSA.Create();
                 var param = new RSAParameters {Modulus = modulus, Exponent = exponent};
@@ -503,6 +504,6 @@ namespace EchoesLauncher.Common
             return fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void LogLastError(string error) => File.AppendAllText(ToClientPath("error.log"), $"{DateTime.Now:Y HH:mm:ss}: {error}");
+        private void LogLastError(string error) => File.AppendAllText(ToClientPath("error.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}: {error}{Environment.NewLine}");
     }
 }

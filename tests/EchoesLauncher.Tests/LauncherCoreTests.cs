@@ -96,6 +96,19 @@ namespace EchoesLauncher.Tests
         }
 
         [Fact]
+        public async Task PatchDataInstallsNoDownloadThatDiffersFromTheManifest()
+        {
+            var core = await StartLauncher();
+            // This folder's readme.txt is cut short of the one its manifest names.
+            core.Realmlist.PatchServer += "/altered";
+
+            Assert.False(await core.PatchData(_errors.Add, null));
+
+            Assert.Equal("Couldn't patch 'readme.txt'!", Assert.Single(_errors));
+            Assert.False(File.Exists(Path.Combine(core.Config.ClientInstallLocation, "readme.txt")));
+        }
+
+        [Fact]
         public async Task AuthenticateListsTheRealmsOfAKnownAccount()
         {
             var core = await StartLauncher();
