@@ -359,12 +359,12 @@ namespace EchoesLauncher.WpfApp
             if (_serverRefreshTimer == null || !_serverRefreshTimer!.IsEnabled)
                 return;
 
-            var selectedRealm = _servers[RealmsListView.SelectedIndex];
+            var selectedRealm = (ServerItem?)RealmsListView.SelectedItem;
             FillServerList();
 
             for (int i = 0; i < _servers.Count; i++)
             {
-                if(_servers[i].Name == selectedRealm.Name)
+                if(_servers[i].Name == selectedRealm?.Name)
                 {
                     RealmsListView.SelectedIndex = i;
                     break;
@@ -436,8 +436,8 @@ namespace EchoesLauncher.WpfApp
 
             if (! await _launcher.Login(username, password, realmName, _useLocalAuth, DisplayStatusError, DisplayLoginQueue))
             {
+                EnterServerSelectState();
                 DisplayStatusError("Couldn't connect to realm.");
-                SetDisplaySelectServerState();
                 return;
             }
 
