@@ -36,12 +36,12 @@ namespace EchoesLauncher.WpfApp
             
             // Setting a check box to true below raises its Checked handler, which saves the config
             // again with the value just read.
-            CALLAVOFolderTextBox.Text = _core.Config.ClientInstallLocation;
+            ClientFolderTextBox.Text = _core.Config.ClientInstallLocation;
             RememberLoginsCheckBox.IsChecked = _core.Config.SaveUserNames;
             RememberPasswordsCheckBox.IsChecked = _core.Config.SavePasswords;
         }
 
-        private void btnTest_Click(object sender, RoutedEventArgs e)
+        private void DeleteLoginButton_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show($"Do you really want to delete saved login \"{((Button)sender).Tag}\"?", "Delete login?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
