@@ -58,7 +58,7 @@ namespace EchoesLauncher.Common
                                 byte[] raw = ProtectedData.Unprotect(Convert.FromBase64String(login.Pass), _additionalEntropy, DataProtectionScope.CurrentUser);
                                 login.Pass = Encoding.Default.GetString(raw);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 continue;
                             }
@@ -95,7 +95,7 @@ namespace EchoesLauncher.Common
                         byte[] result = ProtectedData.Protect(raw, _additionalEntropy, DataProtectionScope.CurrentUser);
                         login.Pass = Convert.ToBase64String(result);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         continue;
                     }

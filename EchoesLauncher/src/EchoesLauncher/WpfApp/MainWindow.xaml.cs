@@ -356,7 +356,7 @@ namespace EchoesLauncher.WpfApp
             if (!result)
                 return;
 
-            if (_serverRefreshTimer == null || !_serverRefreshTimer!.IsEnabled)
+            if (_serverRefreshTimer == null || !_serverRefreshTimer.IsEnabled)
                 return;
 
             var selectedRealm = (ServerItem?)RealmsListView.SelectedItem;
@@ -376,7 +376,7 @@ namespace EchoesLauncher.WpfApp
         {
             if(_serverRefreshTimer != null)
             {
-                _serverRefreshTimer?.Stop();
+                _serverRefreshTimer.Stop();
                 _serverRefreshTimer = null;
             }
         }
@@ -428,7 +428,7 @@ namespace EchoesLauncher.WpfApp
             string username = LoginsComboBox.Text;
             string password = CurrentPasswordBox.Password;
             string realmName = ((ServerItem)RealmsListView.SelectedItem).Name;
-            var selectedServer = ((ServerItem)RealmsListView.SelectedItem);
+            var selectedServer = (ServerItem)RealmsListView.SelectedItem;
             _servers.Clear();
             _servers.Add(selectedServer);
             RealmsListView.SelectedIndex = 0;
@@ -445,7 +445,7 @@ namespace EchoesLauncher.WpfApp
             _launcher.SaveConfig();
 
             // Launch client
-            var realm = _launcher.AvailableRealms.Where(x => x.Name == selectedServer.Name.ToString()).First();
+            var realm = _launcher.AvailableRealms.Where(x => x.Name == selectedServer.Name).First();
             await LaunchClient(username, _launcher.CurrentLoginToken, realm.Host);
             EnterLoginState();
         }
